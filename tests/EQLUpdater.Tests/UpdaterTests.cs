@@ -110,7 +110,7 @@ namespace EQLUpdater.Tests
             string ea = Write("request.ex5", "requested EA");
             string request = Write("request.json", "{\"manifest_url\":\"" + Publish("manifest EA", null, "EQL2.3.ex5") + "\","
                 + "\"experts_dir\":\"" + Path.Combine(dir, "NoExperts") + "\",\"experts_dir_alt\":\"" + experts + "\","
-                + "\"download_url\":\"" + Url(ea) + "\",\"sha256\":\"" + Sha("requested EA") + "\",\"file_name\":\"Panel.ex5\"}");
+                + "\"download_url\":\"" + Url(ea) + "\",\"sha256\":\"" + Sha("requested EA") + "\",\"file_name\":\"" + Path.Combine(other, "Panel.ex5") + "\"}");
             var form = Run(new[] { "--manifest", "http://cli/manifest", "--experts", other, "--request", request, "--auto" });
             Assert.Contains("来自 EA 面板的更新请求：" + request, form.Log);
             Assert.Contains("更新完成", form.Log);

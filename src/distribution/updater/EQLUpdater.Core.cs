@@ -165,7 +165,7 @@ namespace EQLUpdater
                     Log("校验失败，已取消更新。服务器SHA256: " + manifest.Sha256);
                     return;
                 }
-                string fileName = string.IsNullOrWhiteSpace(manifest.FileName) ? "EQL2.3.ex5" : manifest.FileName;
+                string fileName = Path.GetFileName(string.IsNullOrWhiteSpace(manifest.FileName) ? "EQL2.3.ex5" : manifest.FileName);
                 string target = Path.Combine(expertsDir, fileName);
                 if (File.Exists(target))
                 {
