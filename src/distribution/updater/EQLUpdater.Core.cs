@@ -51,9 +51,9 @@ namespace EQLUpdater
             Controls.Add(Label("更新清单URL", 32, 102, 120, 26, Color.White, 10F));
             manifestBox = TextBox(155, 98, 510, 32, defaultManifest);
             Controls.Add(manifestBox);
-            Button saveMf = Button("保存", 675, 98, 90, 32, Color.FromArgb(76, 132, 190));
-            saveMf.Click += delegate { WriteIni("ManifestUrl", manifestBox.Text.Trim()); Log("已保存更新清单URL。"); };
-            Controls.Add(saveMf);
+            Button saveManifestButton = Button("保存", 675, 98, 90, 32, Color.FromArgb(76, 132, 190));
+            saveManifestButton.Click += delegate { WriteIni("ManifestUrl", manifestBox.Text.Trim()); Log("已保存更新清单URL。"); };
+            Controls.Add(saveManifestButton);
 
             Controls.Add(Label("Experts路径", 32, 150, 120, 26, Color.White, 10F));
             expertsBox = TextBox(155, 146, 510, 32, defaultExperts);
