@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -272,7 +273,7 @@ namespace EQLUpdater
 
         private static void WriteIni(string key, string value)
         {
-            var dict = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (File.Exists(IniPath))
             {
                 string[] lines = File.ReadAllLines(IniPath, Encoding.UTF8);
@@ -284,9 +285,9 @@ namespace EQLUpdater
                 }
             }
             dict[key] = value;
-            var output = new System.Collections.Generic.List<string>();
+            var output = new List<string>();
             foreach (var pair in dict) output.Add(pair.Key + "=" + pair.Value);
-            File.WriteAllLines(IniPath, output.ToArray(), Encoding.UTF8);
+            File.WriteAllLines(IniPath, output, Encoding.UTF8);
         }
 
         private static string FirstText(params string[] values)
